@@ -347,19 +347,19 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                         writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Hochwert"), pos.Y.ToString());
                         if (f.AttributeValues.ContainsKey("InvertLevel"))
                             writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Punkthoehe"), f.AttributeValues["InvertLevel"].ToString());
-                        // The first point always carries InvertLevel under the DMP attribute.
-                        writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/PunktattributAbwasser"), "DMP");
+                        // The first point always carries InvertLevel under the SMP attribute.
+                        writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/PunktattributAbwasser"), "SMP");
                         writer.WriteEndElement();
 
                         // A second point is written only when GroundLevel exists. It shares the
-                        // same X and Y and is labelled SMP.
+                        // same X and Y and is labelled DMP.
                         if (f.AttributeValues.ContainsKey("GroundLevel"))
                         {
                             writer.WriteStartElement("Punkt");
                             writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Rechtswert"), pos.X.ToString());
                             writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Hochwert"), pos.Y.ToString());
                             writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Punkthoehe"), f.AttributeValues["GroundLevel"].ToString());
-                            writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/PunktattributAbwasser"), "SMP");
+                            writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/PunktattributAbwasser"), "DMP");
                             writer.WriteEndElement();
                         }
 
