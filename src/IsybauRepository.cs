@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Dynamic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -72,6 +73,8 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                 // Table rules run in order, and each finished collection is added before the next
                 // starts. The link table must come after the manhole and structure tables, because
                 // TableToFeatureCollection looks up their collections by name to build link lines.
+                // Each read starts from an empty list, so no collection of an earlier read is found.
+                _featureCollections = new List<FeatureCollection<string>>();
                 foreach (TableImportRule tableRule in config.TableRules)
                 {
                     XmlNodeList nodeList = doc.DocumentElement.SelectNodes("/" + GetXmlNamespaceName(tableRule.XmlFileSectionName, config), nsmgr);
@@ -202,8 +205,10 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
                 settings.IndentChars = "\t";
-                // Creating the writer replaces any existing file at this path.
-                XmlWriter writer = XmlWriter.Create(_xmlFileName, settings);
+                // The document is built in memory, and the file at this path is replaced only
+                // once it is complete, so a failed write leaves an existing file as it was.
+                MemoryStream stream = new MemoryStream();
+                XmlWriter writer = XmlWriter.Create(stream, settings);
                 writer.WriteStartDocument();
                 writer.WriteStartElement("Identifikation", config.XmlNamespace);
                 // The default namespace is declared explicitly on the root, and child elements
@@ -341,10 +346,10 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                         // type fails on the cast or on null, and the write returns false.
                         Point geo = f.Geometry as Point;
                         Position pos = (Position)geo.Coordinates;
-                        // The numbers are written with the current culture's ToString, so the
-                        // decimal separator follows the machine's settings.
-                        writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Rechtswert"), pos.X.ToString());
-                        writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Hochwert"), pos.Y.ToString());
+                        // The numbers are written with the invariant culture, so the decimal
+                        // separator is always '.', whatever the machine's settings.
+                        writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Rechtswert"), pos.X.ToString(CultureInfo.InvariantCulture));
+                        writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Hochwert"), pos.Y.ToString(CultureInfo.InvariantCulture));
                         if (f.AttributeValues.ContainsKey("InvertLevel"))
                             writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Punkthoehe"), f.AttributeValues["InvertLevel"].ToString());
                         // The first point always carries InvertLevel under the SMP attribute.
@@ -356,8 +361,8 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                         if (f.AttributeValues.ContainsKey("GroundLevel"))
                         {
                             writer.WriteStartElement("Punkt");
-                            writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Rechtswert"), pos.X.ToString());
-                            writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Hochwert"), pos.Y.ToString());
+                            writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Rechtswert"), pos.X.ToString(CultureInfo.InvariantCulture));
+                            writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Hochwert"), pos.Y.ToString(CultureInfo.InvariantCulture));
                             writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Punkthoehe"), f.AttributeValues["GroundLevel"].ToString());
                             writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/PunktattributAbwasser"), "DMP");
                             writer.WriteEndElement();
@@ -369,7 +374,7 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                         writer.WriteEndElement();
                         writer.WriteEndElement();
                         writer.WriteEndElement();
-                        // Flushing after each feature pushes the output to the file as it goes.
+                        // Flushing after each feature pushes the output to the stream as it goes.
                         // The document is still complete only after the final close.
                         writer.Flush();
                     }
@@ -429,8 +434,8 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                         writer.WriteStartElement("Punkt");
                         Point geo = f.Geometry as Point;
                         Position pos = (Position)geo.Coordinates;
-                        writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Rechtswert"), pos.X.ToString());
-                        writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Hochwert"), pos.Y.ToString());
+                        writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Rechtswert"), pos.X.ToString(CultureInfo.InvariantCulture));
+                        writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Hochwert"), pos.Y.ToString(CultureInfo.InvariantCulture));
                         // Structure points carry no PunktattributAbwasser element, unlike manhole
                         // points.
                         if (f.AttributeValues.ContainsKey("InvertLevel"))
@@ -440,8 +445,8 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                         if (f.AttributeValues.ContainsKey("GroundLevel"))
                         {
                             writer.WriteStartElement("Punkt");
-                            writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Rechtswert"), pos.X.ToString());
-                            writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Hochwert"), pos.Y.ToString());
+                            writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Rechtswert"), pos.X.ToString(CultureInfo.InvariantCulture));
+                            writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Hochwert"), pos.Y.ToString(CultureInfo.InvariantCulture));
                             writer.WriteElementString(GetNodeName("Geometrie/Geometriedaten/Knoten/Punkt/Punkthoehe"), f.AttributeValues["GroundLevel"].ToString());
                             writer.WriteEndElement();
                         }
@@ -541,6 +546,7 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
 
                 writer.Flush();
                 writer.Close();
+                File.WriteAllBytes(_xmlFileName, stream.ToArray());
 
             }
             catch (Exception ex)
@@ -770,9 +776,9 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
             {
                 IGeometry geo = null;
                 if (table.TableName == config.TableRules[0].TableName)
-                    geo = new Point(new Position(double.Parse((string)row[config.TableRules[0].GeometryField1]), double.Parse((string)row[config.TableRules[0].GeometryField2])));
+                    geo = new Point(new Position(double.Parse((string)row[config.TableRules[0].GeometryField1], CultureInfo.InvariantCulture), double.Parse((string)row[config.TableRules[0].GeometryField2], CultureInfo.InvariantCulture)));
                 else if (table.TableName == config.TableRules[1].TableName)
-                    geo = new Point(new Position(double.Parse((string)row[config.TableRules[1].GeometryField1]), double.Parse((string)row[config.TableRules[1].GeometryField2])));
+                    geo = new Point(new Position(double.Parse((string)row[config.TableRules[1].GeometryField1], CultureInfo.InvariantCulture), double.Parse((string)row[config.TableRules[1].GeometryField2], CultureInfo.InvariantCulture)));
                 else
                 {
                     // links - try to get upstream and downstream nodes from feature collection
@@ -786,9 +792,9 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                     foreach (Feature feature in GetFeatureCollection(config.TableRules[0].TableName).Features)
                     {
                         if ((string)feature.AttributeValues[config.TableRules[0].IDField] == nodeIdFrom)
-                            posFrom = new Position(double.Parse((string)feature.AttributeValues[config.TableRules[0].GeometryField1]), double.Parse((string)feature.AttributeValues[config.TableRules[0].GeometryField2]));
+                            posFrom = new Position(double.Parse((string)feature.AttributeValues[config.TableRules[0].GeometryField1], CultureInfo.InvariantCulture), double.Parse((string)feature.AttributeValues[config.TableRules[0].GeometryField2], CultureInfo.InvariantCulture));
                         if ((string)feature.AttributeValues[config.TableRules[0].IDField] == nodeIdTo)
-                            posTo = new Position(double.Parse((string)feature.AttributeValues[config.TableRules[0].GeometryField1]), double.Parse((string)feature.AttributeValues[config.TableRules[0].GeometryField2]));
+                            posTo = new Position(double.Parse((string)feature.AttributeValues[config.TableRules[0].GeometryField1], CultureInfo.InvariantCulture), double.Parse((string)feature.AttributeValues[config.TableRules[0].GeometryField2], CultureInfo.InvariantCulture));
                     }
 
                     // Structures are searched only when at least one end was not found among
@@ -799,9 +805,9 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                         foreach (Feature feature in GetFeatureCollection(config.TableRules[1].TableName).Features)
                         {
                             if ((string)feature.AttributeValues[config.TableRules[1].IDField] == nodeIdFrom)
-                                posFrom = new Position(double.Parse((string)feature.AttributeValues[config.TableRules[1].GeometryField1]), double.Parse((string)feature.AttributeValues[config.TableRules[1].GeometryField2]));
+                                posFrom = new Position(double.Parse((string)feature.AttributeValues[config.TableRules[1].GeometryField1], CultureInfo.InvariantCulture), double.Parse((string)feature.AttributeValues[config.TableRules[1].GeometryField2], CultureInfo.InvariantCulture));
                             if ((string)feature.AttributeValues[config.TableRules[1].IDField] == nodeIdTo)
-                                posTo = new Position(double.Parse((string)feature.AttributeValues[config.TableRules[1].GeometryField1]), double.Parse((string)feature.AttributeValues[config.TableRules[1].GeometryField2]));
+                                posTo = new Position(double.Parse((string)feature.AttributeValues[config.TableRules[1].GeometryField1], CultureInfo.InvariantCulture), double.Parse((string)feature.AttributeValues[config.TableRules[1].GeometryField2], CultureInfo.InvariantCulture));
                         }
                     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using LANNOLOR.Services.GIS;
@@ -37,6 +38,23 @@ namespace LANNOLOR.Services.Provider.AmeliaXML.Tests
             return (Position)feature.Geometry.Coordinates;
         }
 
+        private static void WithCommaDecimals(Action action)
+        {
+            CultureInfo previous = CultureInfo.CurrentCulture;
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = previous;
+            }
+        }
+
         [Fact]
         public void ReadIsybauFile_ImportsManholesStructuresAndLinks()
         {
@@ -68,6 +86,14 @@ namespace LANNOLOR.Services.Provider.AmeliaXML.Tests
             Assert.Equal(new[] { 3566120.5, 3566160 }, h1.Select(p => p.X));
             List<Position> h2 = (List<Position>)Find(repository, "Links", "H2").Geometry.Coordinates;
             Assert.Equal(new[] { 5934530.5, 5934515 }, h2.Select(p => p.Y));
+
+            // The file's numbers use '.', whatever the machine's decimal separator.
+            WithCommaDecimals(() =>
+            {
+                IsybauRepository again = Import(Sample, config);
+                Assert.Equal(3566120.5, At(Find(again, "Manholes", "S1")).X);
+                Assert.Equal(new[] { 5934530.5, 5934515 }, ((List<Position>)Find(again, "Links", "H2").Geometry.Coordinates).Select(p => p.Y));
+            });
         }
 
         [Fact]
@@ -97,7 +123,7 @@ namespace LANNOLOR.Services.Provider.AmeliaXML.Tests
             {
                 IsybauRepository output = new IsybauRepository(exported);
                 output.Set(original.GetAll());
-                Assert.True(output.WriteIsybauFile(config));
+                WithCommaDecimals(() => Assert.True(output.WriteIsybauFile(config)));
 
                 IsybauConfiguration reloaded = LoadConfig();
                 IsybauRepository back = Import(exported, reloaded);
@@ -113,6 +139,8 @@ namespace LANNOLOR.Services.Provider.AmeliaXML.Tests
                             Assert.Equal(value.Value.ToString(), after[i].AttributeValues[value.Key].ToString());
                     }
                 }
+                Assert.Equal(5934560.25, At(Find(back, "Manholes", "S1")).Y);
+                Assert.Equal(3566190.75, At(Find(back, "Structures", "B1")).X);
             }
             finally
             {
@@ -137,15 +165,17 @@ namespace LANNOLOR.Services.Provider.AmeliaXML.Tests
         }
 
         [Fact]
-        public void WriteIsybauFile_IsFalse_WithoutThreeTableRules()
+        public void WriteIsybauFile_IsFalse_AndKeepsTheFile_WithoutThreeTableRules()
         {
             IsybauConfiguration config = LoadConfig();
             config.TableRules.RemoveAt(2);
             string exported = Path.GetTempFileName();
             try
             {
+                File.WriteAllText(exported, "earlier export");
 
                 Assert.False(new IsybauRepository(exported).WriteIsybauFile(config));
+                Assert.Equal("earlier export", File.ReadAllText(exported));
             }
             finally
             {
