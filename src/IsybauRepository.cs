@@ -1,15 +1,11 @@
-using LANNOLOR.PFS;
 using LANNOLOR.Services;
 using LANNOLOR.Services.GIS;
-using LANNOLOR.Services.Provider.AmeliaXML;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Dynamic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml;
 
 namespace LANNOLOR.Services.Provider.AmeliaXML
