@@ -14,12 +14,12 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
         private string _sectionSeparator;
         private string _xmlNamespace;
         private List<TableImportRule> _tableRules;
-        private string _KennungID;
+        private string _kennungID;
 
         public string KennungID
         {
-            get { return _KennungID; }
-            set { _KennungID = value; }
+            get { return _kennungID; }
+            set { _kennungID = value; }
         }
 
         public List<TableImportRule> TableRules

@@ -62,9 +62,9 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                 // The collective's identifier is stored on the configuration. WriteIsybauFile
                 // later writes it back into both Kennung elements, so reading before writing keeps
                 // it.
-                XmlNode restrictionNodeNameNode = doc.SelectSingleNode("/" + GetXmlNamespaceName("Identifikation/Datenkollektive/Kennungen/Kollektiv/Kennung", config), nsmgr);
-                if (restrictionNodeNameNode != null)
-                    config.KennungID = restrictionNodeNameNode.InnerText;
+                XmlNode kennungNode = doc.SelectSingleNode("/" + GetXmlNamespaceName("Identifikation/Datenkollektive/Kennungen/Kollektiv/Kennung", config), nsmgr);
+                if (kennungNode != null)
+                    config.KennungID = kennungNode.InnerText;
 
                 // Table rules run in order, and each finished collection is added before the next
                 // starts. The link table must come after the manhole and structure tables, because
