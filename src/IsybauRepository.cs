@@ -236,7 +236,6 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                 FeatureCollection<string> fc = null;
                 try
                 {
-                    fc = null;
                     // A missing table is skipped, not treated as an error. Its section is then
                     // simply absent from the output.
                     if (Contains(config.TableRules[0].TableName))
@@ -380,7 +379,6 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                 fc = null;
                 try
                 {
-                    fc = null;
                     if (Contains(config.TableRules[1].TableName))
                         fc = Get(config.TableRules[1].TableName).First();
                 }
@@ -459,7 +457,6 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                 fc = null;
                 try
                 {
-                    fc = null;
                     if (Contains(config.TableRules[2].TableName))
                         fc = Get(config.TableRules[2].TableName).First();
                 }
@@ -486,7 +483,7 @@ namespace LANNOLOR.Services.Provider.AmeliaXML
                         }
                         writer.WriteStartElement("Kante");
                         // Every link is written with KantenTyp 0, and its fields go under Kante.
-                        writer.WriteElementString(GetNodeName("Kante/KantenTyp"), 0.ToString());
+                        writer.WriteElementString(GetNodeName("Kante/KantenTyp"), "0");
 
                         foreach (FieldImportRule fieldRule in config.TableRules[2].FieldRules)
                         {
